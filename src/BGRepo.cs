@@ -2,7 +2,7 @@ using System;
 
 namespace BansheeGz.BGDatabase
 {
-    /// <summary>Database: the owner of metas and their events</summary>
+    /// <summary>Database; its metas reach their change events through it</summary>
     public class BGRepo
     {
         /// <summary>repo events</summary>
