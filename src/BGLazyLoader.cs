@@ -200,17 +200,17 @@ namespace BansheeGz.BGDatabase
             // Segment layout: a 4-byte count N, then N pairs of 4-byte ints (stored index, running
             // end), then the concatenated values. E.g. N=2 with ends 5 and 12 gives values at
             // start..start+5 and start+5..start+12, counts 5 and 7.
-            var src = BGFieldInt.ValueFromBytes(new ArraySegment<byte>(array, segment.Offset, 4));
-            index2Pointer = new Dictionary<int, Pointer>(src);
+            var count = BGFieldInt.ValueFromBytes(new ArraySegment<byte>(array, segment.Offset, 4));
+            index2Pointer = new Dictionary<int, Pointer>(count);
             // With no entries the empty dictionary is kept, so every later lookup misses and Load
             // does nothing.
-            if (src == 0) return;
+            if (count == 0) return;
             var offset = segment.Offset + 4;
             // Values begin right after the header: 4 bytes for the count plus 8 bytes per pair, so
             // N=3 puts the first value at Offset+4+24.
-            var start = offset + src * 8;
+            var start = offset + count * 8;
             var delta = 0;
-            for (var i = 0; i < src; i++)
+            for (var i = 0; i < count; i++)
             {
                 var index = BGFieldInt.ValueFromBytes(new ArraySegment<byte>(array, offset, 4));
                 var end = BGFieldInt.ValueFromBytes(new ArraySegment<byte>(array, offset + 4, 4));
