@@ -90,11 +90,11 @@ namespace BansheeGz.BGDatabase
         {
             // A field removed from its meta no longer owns storage, so its data is skipped.
             if (field.IsDeleted) return;
-            var indexOld = field.Meta.FindEntityIndex(entityId);
-            if (indexOld == -1) return;
+            var currentIndex = field.Meta.FindEntityIndex(entityId);
+            if (currentIndex == -1) return;
             // Constant-size values are packed back to back, so the stored index alone gives the
             // slice: index 3 with size 4 starts at Offset+12.
-            field.FromBytes(indexOld, new ArraySegment<byte>(segment.Array, segment.Offset + index * field.ConstantSize, field.ConstantSize));
+            field.FromBytes(currentIndex, new ArraySegment<byte>(segment.Array, segment.Offset + index * field.ConstantSize, field.ConstantSize));
         }
 
 
@@ -160,14 +160,14 @@ namespace BansheeGz.BGDatabase
             if (!index2Pointer.TryGetValue(index, out pointer)) return;
             // The stored index is the row's position at save time; rows may have moved or been
             // deleted since, so the value goes to the row's current index.
-            var indexOld = field.Meta.FindEntityIndex(entityId);
-            if (indexOld == -1) return;
+            var currentIndex = field.Meta.FindEntityIndex(entityId);
+            if (currentIndex == -1) return;
 
             var currentSegment = new ArraySegment<byte>(segment.Array, pointer.Start, pointer.Count);
 
             //special treatment for entity name
-            if (fieldIsName) ((BGFieldEntityName) field).SetEntityValue(indexOld, BGFieldStringA.ValueFromBytes(currentSegment));
-            else field.FromBytes(indexOld, currentSegment);
+            if (fieldIsName) ((BGFieldEntityName) field).SetEntityValue(currentIndex, BGFieldStringA.ValueFromBytes(currentSegment));
+            else field.FromBytes(currentIndex, currentSegment);
         }
 
         /// <summary>Walk by not-loaded indexes</summary>
