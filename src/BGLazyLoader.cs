@@ -330,12 +330,10 @@ namespace BansheeGz.BGDatabase
         {
             if (meta.IsDeleted) return;
             if (entityId2Index == null) InitDictionaries();
-            var index = -1;
             // Ids unknown at build time, such as rows added later, have nothing stored and are
             // ignored.
-            if (!entityId2Index.TryGetValue(id, out index)) return;
-            var repo = meta.Repo;
-            var events = repo.Events;
+            if (!entityId2Index.TryGetValue(id, out var index)) return;
+            var events = meta.Repo.Events;
             var on = events.On;
             // Change events are muted so filling stored values is not reported as user edits; the
             // previous state is restored afterwards, so nested loads keep an outer mute.
@@ -369,7 +367,7 @@ namespace BansheeGz.BGDatabase
             {
                 var id = kvp.Key;
                 if (notLoadedOnly && !notLoadedSet.Contains(id)) continue;
-                action(kvp.Key);
+                action(id);
             }
         }
 
@@ -398,8 +396,7 @@ namespace BansheeGz.BGDatabase
         {
             //valid getter, don't throw exception
             if (meta.IsDeleted) return -1;
-            var currentEntityIndex = meta.FindEntityIndex(id);
-            return currentEntityIndex;
+            return meta.FindEntityIndex(id);
         }
     }
 
